@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -28,10 +29,11 @@ public class WindowTests
             Assert.DoesNotContain("remote-debugging", g.Web.Environment.Options.AdditionalBrowserArguments);
         }
     }
+
     [Fact]
     public void ProfilesTakeTheFirstFreeSlotAndAreRefusedWhenAllAreHeld()
     {
-        var held = new System.Collections.Generic.List<Mutex>();
+        var held = new List<Mutex>(); // other windows' profiles
         try
         {
             using (var g = Game.Main())
@@ -159,7 +161,7 @@ public class WindowTests
     {
         var g = Game.Run(() =>
         {
-            CoreWebView2Environment.SetLoaderDllFolderPath(Path.Combine(Game.Temp, "path"));
+            CoreWebView2Environment.SetLoaderDllFolderPath(Game.Temp); // holds no WebView2Loader.dll
             Application.Run(new GameForm());
         }, page: false);
         var box = Game.Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is GameForm)));
