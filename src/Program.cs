@@ -287,12 +287,11 @@ namespace Talteno
 
             view.AcceleratorKeyPressed += (s, e) =>
             {
-                // Virtual key 122 is VK_F11. Alt+Enter arrives as SystemKeyDown with VK_RETURN
-                // (13).
-                if (e.KeyEventKind == CoreWebView2KeyEventKind.KeyDown && (uint)e.VirtualKey == 122) // F11
+                // Alt+Enter arrives as SystemKeyDown with VK_RETURN.
+                if (e.KeyEventKind == CoreWebView2KeyEventKind.KeyDown && e.VirtualKey == (uint)Keys.F11)
                 { e.Handled = true; FullScreen(!full); return; }
                 // Alt+Enter
-                if (e.KeyEventKind == CoreWebView2KeyEventKind.SystemKeyDown && (uint)e.VirtualKey == 13) { e.Handled = true; FullScreen(!full); }
+                if (e.KeyEventKind == CoreWebView2KeyEventKind.SystemKeyDown && e.VirtualKey == (uint)Keys.Return) { e.Handled = true; FullScreen(!full); }
             };
 
             web.Navigate(Program.Url);
