@@ -258,7 +258,7 @@ namespace Talteno
                 // Object.freeze keeps page scripts from changing these values. dpi is written as a
                 // division, so 125 becomes 1.25 in the page. This uses DpiPercent as it stands now
                 // and is not updated after a later DPI change.
-                await web.AddScriptToExecuteOnDocumentCreatedAsync("" +
+                await web.AddScriptToExecuteOnDocumentCreatedAsync(
                     "window.TALTENO_CLIENT=Object.freeze({v:'" + Program.Version + "',cv:4,win:true" +
                     ",dpi:" + Program.DpiPercent + "/100" +
                     ",profile:" + Program.ProfileNo + "});");
@@ -342,8 +342,7 @@ namespace Talteno
         {
             try
             {
-                var js = new JavaScriptSerializer();
-                var m = js.DeserializeObject(text) as Dictionary<string, object>;
+                var m = new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>;
                 if (m == null) return;
                 object t;
                 if (m.TryGetValue("t", out t) && "discord".Equals(t))
