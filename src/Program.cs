@@ -80,12 +80,12 @@ namespace Talteno
             // Held until exit - when all of them are taken, another window is refused.
             for (int i = 1; i <= MaxProfiles && profileLock == null; i++)
             {
-                bool first;
+                bool created;
                 // initiallyOwned with createdNew tells whether this process created the named
                 // mutex. Only then does it own the slot. An existing mutex means another window
                 // holds that profile, so it is disposed and the next number is tried.
-                var m = new Mutex(true, "JaldaZa.profile." + i, out first);
-                if (first) { profileLock = m; ProfileNo = i; Profile = Path.Combine(Home, i == 1 ? "WebView2" : "WebView2-" + i); }
+                var m = new Mutex(true, "JaldaZa.profile." + i, out created);
+                if (created) { profileLock = m; ProfileNo = i; Profile = Path.Combine(Home, i == 1 ? "WebView2" : "WebView2-" + i); }
                 else m.Dispose();
             }
             if (profileLock == null)
